@@ -17,21 +17,39 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ProxTS.Workstation.Tests {
-    // Runs MainForm as Program does, on a thread with its own message loop, with a configuration file written
+    // Runs a real MainForm in a message loop of its own, with a configuration file written
     // where AppConfig looks, a web server of the test's own on 127.0.0.1 and the WebView2 stand-in's page side.
     public sealed class App : IDisposable {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly StringWriter _out = new StringWriter();
         private readonly TextWriter _syncOut;
         private readonly TextWriter _prevOut = Console.Out;
-        private readonly Thread _ui;
+        // One UI thread and one message loop for all the tests: WinForms under Mono hands every await continuation
+        // to the thread of its first control, and a message loop that ends there does not always end cleanly.
+        private static readonly Control Loop = StartLoop();
         private volatile MainForm _form;
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public readonly string ServerUrl;
         public volatile string UpdateJson;
         public volatile byte[] Zip;
 
-        public App(string configJson) {
+        private static Control StartLoop() {
+            Control loop = null;
+            var ready = new ManualResetEvent(false);
+            var ui = new Thread(() => {
+                loop = new Control();
+                loop.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+            return loop;
+        }
+
+        // Without `show`, only the configuration and the server: the test starts the program itself.
+        public App(string configJson, bool show = true) {
             _listener.Start();
             ServerUrl = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
             new Thread(Serve) { IsBackground = true }.Start();
@@ -39,15 +57,16 @@ namespace ProxTS.Workstation.Tests {
             if (configJson != null) File.WriteAllText(AppConfig.GetConfigFilePath(), configJson.Replace("SERVER", ServerUrl));
             _syncOut = TextWriter.Synchronized(_out);
             Console.SetOut(_syncOut);
-            _ui = new Thread(() => { _form = new MainForm(); Application.Run(_form); });
-            _ui.SetApartmentState(ApartmentState.STA);
-            _ui.Start();
+            if (!show) return;
+            Loop.Invoke(new Action(() => {
+                _form = new MainForm();
+                _form.Show();
+            }));
             Until(() => _form != null && _form.IsHandleCreated && View != null);
         }
 
         public MainForm Form => _form;
         public CoreWebView2 View => ((WebView2)_form.Controls[0]).CoreWebView2;
-        public bool Closed => !_ui.IsAlive;
 
         public string Output {
             get { lock (_syncOut) return _out.ToString(); }
@@ -65,7 +84,7 @@ namespace ProxTS.Workstation.Tests {
         // Presses keys at the window through the X server, named as xdotool names them: "F11", "ctrl+shift+s".
         public void Key(string keys) {
             IntPtr handle = IntPtr.Zero;
-            Ui(() => handle = _form.Handle);
+            Ui(() => { handle = _form.Handle; _form.Controls[0].Focus(); }); // Mono leaves the keys nowhere after a message box
             Process.Start("xdotool", "windowfocus --sync " + handle + " key " + keys).WaitForExit();
         }
 
@@ -125,10 +144,10 @@ namespace ProxTS.Workstation.Tests {
         }
 
         public void Dispose() {
-            try {
-                Ui(_form.Close);
-            } catch (Exception) {}
-            _ui.Join(5000);
+            if (_form != null) {
+                Ui(() => Application.OpenForms.Cast<Form>().Reverse().ToList().ForEach(f => f.Close()));
+                Until(() => _form.IsDisposed);
+            }
             _listener.Stop();
             File.Delete(AppConfig.GetConfigFilePath());
             Console.SetOut(_prevOut);
