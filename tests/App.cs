@@ -84,7 +84,7 @@ namespace ProxTS.Workstation.Tests {
         // Presses keys at the window through the X server, named as xdotool names them: "F11", "ctrl+shift+s".
         public void Key(string keys) {
             IntPtr handle = IntPtr.Zero;
-            Ui(() => { handle = _form.Handle; _form.Controls[0].Focus(); }); // Mono leaves the keys nowhere after a message box
+            Ui(() => handle = _form.Handle);
             Process.Start("xdotool", "windowfocus --sync " + handle + " key " + keys).WaitForExit();
         }
 

@@ -199,6 +199,12 @@ namespace Microsoft.Web.WebView2.WinForms {
             set { BackColor = value; }
         }
 
+        // The browser keeps the keyboard focus; under Mono a message box leaves the view without it.
+        protected override void OnEnabledChanged(EventArgs e) {
+            base.OnEnabledChanged(e);
+            if (Enabled) Focus();
+        }
+
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null) {
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
             return Task.CompletedTask;
