@@ -35,7 +35,7 @@ namespace ProxTS.Workstation.Tests {
                     App.Until(() => app.Count("/api/updates/workstation") == 1); // the silent check after the start
                     app.UpdateJson = "{\"version\": \"2.1.0\", \"download_url\": \"files/update.zip\", \"release_notes\": \"Mejoras\", \"mandatory\": false}";
                     program.StandardInput.WriteLine("{\"type\":\"checkUpdate\"}");
-                    Process.Start("xdotool", "search --sync --name \"Disponible\" windowfocus --sync key Return").WaitForExit();
+                    Process.Start("timeout", "15 xdotool search --sync --name Disponible windowfocus --sync key Return").WaitForExit();
                     Assert.True(program.WaitForExit(15000));
                     string source = Path.Combine(update, "extracted", "ProxTS-Workstation");
                     string script = File.ReadAllText(record);
