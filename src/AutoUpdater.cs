@@ -24,7 +24,7 @@ namespace ProxTS.Workstation {
                 string json = await Task.Run(() => {
                     try {
                         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                        ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true;
+                        ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                         
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(endpoint);
                         req.Timeout = 4000;

@@ -49,7 +49,7 @@ namespace ProxTS.Workstation {
                     "WebView2Profile"
                 );
 
-                var options = new CoreWebView2EnvironmentOptions("--ignore-certificate-errors --enable-gpu-rasterization --disable-features=CalculateNativeWinOcclusion");
+                var options = new CoreWebView2EnvironmentOptions("--enable-gpu-rasterization --disable-features=CalculateNativeWinOcclusion");
                 var env = await CoreWebView2Environment.CreateAsync(null, userDataDir, options);
                 await _webView.EnsureCoreWebView2Async(env);
 
@@ -87,7 +87,7 @@ namespace ProxTS.Workstation {
             core.Settings.UserAgent = ua + " ProxTS-Workstation";
 
             core.ServerCertificateErrorDetected += (s, e) => {
-                e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
+                e.Action = CoreWebView2ServerCertificateErrorAction.Cancel;
             };
 
             core.NavigationStarting += Core_NavigationStarting;

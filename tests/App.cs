@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,6 +29,14 @@ namespace ProxTS.Workstation.Tests {
         // One UI thread and one message loop for all the tests: WinForms under Mono hands every await continuation
         // to the thread of its first control, and a message loop that ends there does not always end cleanly.
         private static readonly Control Loop = StartLoop();
+        // A certificate that no one vouches for, made with openssl, for a server on https.
+        private static readonly Lazy<X509Certificate2> Certificate = new Lazy<X509Certificate2>(() => {
+            string pfx = Path.Combine(Path.GetTempPath(), "proxts-test.pfx");
+            Process.Start("sh", "-c \"openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout " + pfx + ".key -out " + pfx + ".crt 2>/dev/null"
+                + " && openssl pkcs12 -export -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -inkey " + pfx + ".key -in " + pfx + ".crt -out " + pfx + "\"").WaitForExit();
+            return new X509Certificate2(pfx, "");
+        });
+        private readonly bool _tls;
         private volatile MainForm _form;
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public readonly string ServerUrl;
@@ -49,9 +59,10 @@ namespace ProxTS.Workstation.Tests {
         }
 
         // Without `show`, only the configuration and the server: the test starts the program itself.
-        public App(string configJson, bool show = true) {
+        public App(string configJson, bool show = true, bool tls = false) {
+            _tls = tls;
             _listener.Start();
-            ServerUrl = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
+            ServerUrl = (tls ? "https" : "http") + "://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
             new Thread(Serve) { IsBackground = true }.Start();
             File.Delete(AppConfig.GetConfigFilePath());
             if (configJson != null) File.WriteAllText(AppConfig.GetConfigFilePath(), configJson.Replace("SERVER", ServerUrl));
@@ -125,7 +136,12 @@ namespace ProxTS.Workstation.Tests {
                     return;
                 }
                 try {
-                    var stream = client.GetStream();
+                    Stream stream = client.GetStream();
+                    if (_tls) {
+                        var ssl = new SslStream(stream);
+                        ssl.AuthenticateAsServer(Certificate.Value);
+                        stream = ssl;
+                    }
                     var reader = new StreamReader(stream, Encoding.ASCII);
                     string path = reader.ReadLine().Split(' ')[1];
                     while (!string.IsNullOrEmpty(reader.ReadLine())) {}

@@ -77,6 +77,17 @@ namespace ProxTS.Workstation.Tests {
         }
 
         [Fact]
+        public void ServerWithInvalidCertificateIsRefused() {
+            using (var app = new App("{\"serverUrl\": \"SERVER\"}", tls: true)) {
+                Assert.Contains("No se pudo conectar al servidor ProxTS (CertificateIsInvalid)", app.Answer(DialogResult.No));
+                app.UpdateJson = "{\"version\": \"2.0\", \"download_url\": \"/update.zip\"}";
+                app.Key("F9");
+                Assert.Contains("No se pudo conectar con el servidor de actualizaciones", app.Answer(DialogResult.OK));
+                Assert.Empty(app.Requests);
+            }
+        }
+
+        [Fact]
         public void KeysToggleFullScreenReloadAndOpenSetup() {
             using (var app = new App("{\"serverUrl\": \"SERVER\"}")) {
                 App.Until(() => app.Count("/") == 1);

@@ -24,12 +24,18 @@ namespace Microsoft.Web.WebView2.Core {
     }
 
     public class CoreWebView2EnvironmentOptions {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) {}
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) {
+            AdditionalBrowserArguments = additionalBrowserArguments ?? "";
+        }
+
+        public string AdditionalBrowserArguments { get; set; }
     }
 
     public class CoreWebView2Environment {
+        internal bool IgnoreCertificateErrors;
+
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null) {
-            return Task.FromResult(new CoreWebView2Environment());
+            return Task.FromResult(new CoreWebView2Environment { IgnoreCertificateErrors = options != null && options.AdditionalBrowserArguments.Contains("--ignore-certificate-errors") });
         }
     }
 
@@ -67,6 +73,7 @@ namespace Microsoft.Web.WebView2.Core {
     public class CoreWebView2 {
         private static CoreWebView2 _current;
         private readonly Control _host;
+        private readonly bool _ignoreCertificateErrors;
         private string _address = "about:blank";
         private string _document;
 
@@ -77,8 +84,9 @@ namespace Microsoft.Web.WebView2.Core {
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
-        internal CoreWebView2(Control host) {
+        internal CoreWebView2(Control host, CoreWebView2Environment environment) {
             _host = host;
+            _ignoreCertificateErrors = environment != null && environment.IgnoreCertificateErrors;
             if (Interlocked.Exchange(ref _current, this) == null) {
                 new Thread(ReadPageSide) { IsBackground = true }.Start();
             }
@@ -139,7 +147,7 @@ namespace Microsoft.Web.WebView2.Core {
                 var req = (HttpWebRequest)WebRequest.Create(uri);
                 req.UserAgent = Settings.UserAgent;
                 req.Timeout = 10000;
-                req.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == SslPolicyErrors.None || (bool)_host.Invoke(new Func<bool>(() => {
+                req.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == SslPolicyErrors.None || _ignoreCertificateErrors || (bool)_host.Invoke(new Func<bool>(() => {
                     var e = new CoreWebView2ServerCertificateErrorDetectedEventArgs();
                     ServerCertificateErrorDetected?.Invoke(this, e);
                     return e.Action == CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
@@ -206,7 +214,7 @@ namespace Microsoft.Web.WebView2.WinForms {
         }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null) {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, environment);
             return Task.CompletedTask;
         }
     }
