@@ -166,7 +166,7 @@ namespace ProxTS.Workstation {
                     string resp = $"{{\"type\":\"configResult\",\"data\":{_config.ToJson()}}}";
                     _webView.CoreWebView2.PostWebMessageAsJson(resp);
                 } 
-                else if (json.Contains("\"saveConfig\"")) {
+                else if (json.Contains("\"saveConfig\"") && _isSetupMode) {
                     var m = System.Text.RegularExpressions.Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"([^\"]*)\"");
                     if (m.Success) {
                         string rawUrl = m.Groups[1].Value.Trim();

@@ -39,6 +39,11 @@ namespace ProxTS.Workstation.Tests {
                 var saved = AppConfig.ParseJson(File.ReadAllText(AppConfig.GetConfigFilePath()));
                 Assert.Equal(app.ServerUrl, saved.ServerUrl);
                 Assert.Equal(new[] { "127.0.0.1", "intranet.example" }, saved.AllowedHosts.OrderBy(h => h));
+                // The server's page is not the setup page: it can't change the configuration.
+                app.Page(v => v.PostWebMessageFromPage("{\"type\":\"saveConfig\",\"serverUrl\":\"http://otro.example/\"}"));
+                app.Page(v => v.PostWebMessageFromPage("{\"type\":\"getConfig\"}"));
+                App.Until(() => app.Output.Contains("configResult"));
+                Assert.Equal(app.ServerUrl, AppConfig.ParseJson(File.ReadAllText(AppConfig.GetConfigFilePath())).ServerUrl);
             }
         }
 
