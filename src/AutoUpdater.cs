@@ -162,12 +162,17 @@ namespace ProxTS.Workstation {
                 sb.AppendLine("exit");
                 File.WriteAllText(batFile, sb.ToString(), System.Text.Encoding.Default);
 
+                // Carpeta protegida (ej. Program Files): la copia necesita permisos de administrador
+                string verb = "";
+                try { File.WriteAllText(Path.Combine(appDir, ".write_test"), "test"); File.Delete(Path.Combine(appDir, ".write_test")); } catch { verb = "runas"; }
+
                 ProcessStartInfo psi = new ProcessStartInfo {
                     FileName = "cmd.exe",
                     Arguments = "/c \"" + batFile + "\"",
                     WindowStyle = ProcessWindowStyle.Hidden,
                     CreateNoWindow = true,
-                    UseShellExecute = true
+                    UseShellExecute = true,
+                    Verb = verb
                 };
                 System.Diagnostics.Process.Start(psi);
                 
