@@ -190,10 +190,10 @@ namespace ProxTS.Workstation {
                         }
                         _config.AllowedHosts = new System.Collections.Generic.List<string>(allowedSet);
                         
-                        _config.Save();
+                        bool saved = _config.Save();
                         _isSetupMode = false;
 
-                        _webView.CoreWebView2.PostWebMessageAsJson("{\"type\":\"saveResult\",\"data\":{\"success\":true}}");
+                        _webView.CoreWebView2.PostWebMessageAsJson("{\"type\":\"saveResult\",\"data\":{\"success\":" + (saved ? "true" : "false") + "}}");
                         
                         Task.Delay(300).ContinueWith(_ => {
                             this.Invoke(new Action(() => {
