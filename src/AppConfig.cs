@@ -95,21 +95,21 @@ namespace ProxTS.Workstation {
             if (string.IsNullOrWhiteSpace(json)) return c;
 
             Match m;
-            m = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"([^\"]*)\"");
-            if (m.Success) c.ServerUrl = m.Groups[1].Value.Trim();
+            m = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            if (m.Success) c.ServerUrl = Regex.Unescape(m.Groups[1].Value).Trim();
 
-            m = Regex.Match(json, "\"customTitle\"\\s*:\\s*\"([^\"]*)\"");
-            if (m.Success) c.CustomTitle = m.Groups[1].Value.Trim();
+            m = Regex.Match(json, "\"customTitle\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            if (m.Success) c.CustomTitle = Regex.Unescape(m.Groups[1].Value).Trim();
 
-            m = Regex.Match(json, "\"themeColor\"\\s*:\\s*\"([^\"]*)\"");
-            if (m.Success) c.ThemeColor = m.Groups[1].Value.Trim();
+            m = Regex.Match(json, "\"themeColor\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            if (m.Success) c.ThemeColor = Regex.Unescape(m.Groups[1].Value).Trim();
 
             m = Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
             if (m.Success) {
-                var matches = Regex.Matches(m.Groups[1].Value, "\"([^\"]*)\"");
+                var matches = Regex.Matches(m.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
                 List<string> hosts = new List<string>();
                 foreach (Match match in matches) {
-                    string host = match.Groups[1].Value.Trim();
+                    string host = Regex.Unescape(match.Groups[1].Value).Trim();
                     if (!string.IsNullOrEmpty(host)) {
                         hosts.Add(host);
                     }

@@ -167,9 +167,9 @@ namespace ProxTS.Workstation {
                     _webView.CoreWebView2.PostWebMessageAsJson(resp);
                 } 
                 else if (json.Contains("\"saveConfig\"") && _isSetupMode) {
-                    var m = System.Text.RegularExpressions.Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"([^\"]*)\"");
+                    var m = System.Text.RegularExpressions.Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
                     if (m.Success) {
-                        string rawUrl = m.Groups[1].Value.Trim();
+                        string rawUrl = System.Text.RegularExpressions.Regex.Unescape(m.Groups[1].Value).Trim();
                         _config.ServerUrl = rawUrl;
                         
                         var allowedSet = new System.Collections.Generic.HashSet<string>(_config.AllowedHosts, StringComparer.OrdinalIgnoreCase);
@@ -180,9 +180,9 @@ namespace ProxTS.Workstation {
 
                         var hm = System.Text.RegularExpressions.Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
                         if (hm.Success) {
-                            var arrMatches = System.Text.RegularExpressions.Regex.Matches(hm.Groups[1].Value, "\"([^\"]*)\"");
+                            var arrMatches = System.Text.RegularExpressions.Regex.Matches(hm.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
                             foreach (System.Text.RegularExpressions.Match mm in arrMatches) {
-                                string host = mm.Groups[1].Value.Trim();
+                                string host = System.Text.RegularExpressions.Regex.Unescape(mm.Groups[1].Value).Trim();
                                 if (!string.IsNullOrEmpty(host)) {
                                     allowedSet.Add(host);
                                 }
