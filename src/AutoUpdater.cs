@@ -160,7 +160,7 @@ namespace ProxTS.Workstation {
                 sb.AppendLine("start \"\" \"" + appDir + "\\ProxTS-Workstation.exe\"");
                 sb.AppendLine("rd /s /q \"" + tempDir + "\" >nul 2>&1");
                 sb.AppendLine("exit");
-                File.WriteAllText(batFile, sb.ToString(), System.Text.Encoding.Default);
+                File.WriteAllText(batFile, sb.ToString(), System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 // Carpeta protegida (ej. Program Files): la copia necesita permisos de administrador
                 string verb = "";
