@@ -164,7 +164,8 @@ namespace ProxTS.Workstation {
 
                 // Carpeta protegida (ej. Program Files): la copia necesita permisos de administrador
                 string verb = "";
-                try { File.WriteAllText(Path.Combine(appDir, ".write_test"), "test"); File.Delete(Path.Combine(appDir, ".write_test")); } catch { verb = "runas"; }
+                string testFile = Path.Combine(appDir, ".write_test");
+                try { File.WriteAllText(testFile, "test"); File.Delete(testFile); } catch { verb = "runas"; }
 
                 ProcessStartInfo psi = new ProcessStartInfo {
                     FileName = "cmd.exe",
