@@ -35,7 +35,10 @@ namespace ProxTS.Workstation.Tests {
                     App.Until(() => app.Count("/api/updates/workstation") == 1); // the silent check after the start
                     app.UpdateJson = "{\"version\": \"2.1.0\", \"download_url\": \"files/update.zip\", \"release_notes\": \"Mejoras\", \"mandatory\": false}";
                     program.StandardInput.WriteLine("{\"type\":\"checkUpdate\"}");
-                    Process.Start("timeout", "15 xdotool search --sync --name Disponible windowfocus --sync key Return").WaitForExit();
+                    // A dialog just mapped may not take the key yet: press Return on it until the program exits.
+                    for (var end = DateTime.Now.AddSeconds(15); !program.HasExited && DateTime.Now < end; program.WaitForExit(1000)) {
+                        Process.Start("timeout", "5 xdotool search --name Disponible windowfocus --sync key Return").WaitForExit();
+                    }
                     Assert.True(program.WaitForExit(15000));
                     string source = Path.Combine(update, "extracted", "ProxTS-Workstation");
                     string script = File.ReadAllText(record);
