@@ -48,7 +48,7 @@ namespace ProxTS.Workstation {
                     config = ParseJson(json);
                 }
             } catch (Exception ex) {
-                System.Console.WriteLine("Error al cargar config: " + ex.Message);
+                Console.WriteLine("Error al cargar config: " + ex.Message);
             }
             return config;
         }
@@ -64,7 +64,7 @@ namespace ProxTS.Workstation {
                 File.WriteAllText(path, json, Encoding.UTF8);
                 return true;
             } catch (Exception ex) {
-                System.Console.WriteLine("Error al guardar config: " + ex.Message);
+                Console.WriteLine("Error al guardar config: " + ex.Message);
                 return false;
             }
         }

@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Text;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.IO.Compression;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace ProxTS.Workstation {
@@ -24,7 +27,7 @@ namespace ProxTS.Workstation {
                 string json = await Task.Run(() => {
                     try {
                         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                        ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+                        ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                         
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(endpoint);
                         req.Timeout = 4000;
@@ -33,7 +36,7 @@ namespace ProxTS.Workstation {
                         
                         using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                         using (Stream stream = resp.GetResponseStream())
-                        using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8)) {
+                        using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
                             return reader.ReadToEnd();
                         }
                     } catch {
@@ -153,14 +156,14 @@ namespace ProxTS.Workstation {
                 }
 
                 string batFile = Path.Combine(tempDir, "apply.bat");
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine("@echo off");
                 sb.AppendLine("timeout /t 1 /nobreak >nul");
                 sb.AppendLine("xcopy /y /e /q \"" + sourceDir + "\\*\" \"" + appDir + "\\\" >nul");
                 sb.AppendLine("start \"\" \"" + appDir + "\\ProxTS-Workstation.exe\"");
                 sb.AppendLine("rd /s /q \"" + tempDir + "\" >nul 2>&1");
                 sb.AppendLine("exit");
-                File.WriteAllText(batFile, sb.ToString(), System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+                File.WriteAllText(batFile, sb.ToString(), Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 // Carpeta protegida (ej. Program Files): la copia necesita permisos de administrador
                 string verb = "";
@@ -175,7 +178,7 @@ namespace ProxTS.Workstation {
                     UseShellExecute = true,
                     Verb = verb
                 };
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
                 
                 Application.Exit();
             } catch (Exception ex) {

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
@@ -167,28 +170,28 @@ namespace ProxTS.Workstation {
                     _webView.CoreWebView2.PostWebMessageAsJson(resp);
                 } 
                 else if (json.Contains("\"saveConfig\"") && _isSetupMode) {
-                    var m = System.Text.RegularExpressions.Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+                    var m = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
                     if (m.Success) {
-                        string rawUrl = System.Text.RegularExpressions.Regex.Unescape(m.Groups[1].Value).Trim();
+                        string rawUrl = Regex.Unescape(m.Groups[1].Value).Trim();
                         _config.ServerUrl = rawUrl;
                         
-                        var allowedSet = new System.Collections.Generic.HashSet<string>(_config.AllowedHosts, StringComparer.OrdinalIgnoreCase);
+                        var allowedSet = new HashSet<string>(_config.AllowedHosts, StringComparer.OrdinalIgnoreCase);
                         try {
                             Uri parsedUri = new Uri(rawUrl);
                             allowedSet.Add(parsedUri.Host);
                         } catch {}
 
-                        var hm = System.Text.RegularExpressions.Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
+                        var hm = Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
                         if (hm.Success) {
-                            var arrMatches = System.Text.RegularExpressions.Regex.Matches(hm.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
-                            foreach (System.Text.RegularExpressions.Match mm in arrMatches) {
-                                string host = System.Text.RegularExpressions.Regex.Unescape(mm.Groups[1].Value).Trim();
+                            var arrMatches = Regex.Matches(hm.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
+                            foreach (Match mm in arrMatches) {
+                                string host = Regex.Unescape(mm.Groups[1].Value).Trim();
                                 if (!string.IsNullOrEmpty(host)) {
                                     allowedSet.Add(host);
                                 }
                             }
                         }
-                        _config.AllowedHosts = new System.Collections.Generic.List<string>(allowedSet);
+                        _config.AllowedHosts = new List<string>(allowedSet);
                         
                         bool saved = _config.Save();
                         _isSetupMode = false;
@@ -209,7 +212,7 @@ namespace ProxTS.Workstation {
                     _ = AutoUpdater.CheckForUpdatesAsync(this, _config.ServerUrl, false);
                 }
             } catch (Exception ex) {
-                System.Console.WriteLine("Error en WebMessage: " + ex.Message);
+                Console.WriteLine("Error en WebMessage: " + ex.Message);
             }
         }
 
@@ -254,7 +257,7 @@ namespace ProxTS.Workstation {
                 }
 
                 if (File.Exists(resPath)) {
-                    string html = File.ReadAllText(resPath, System.Text.Encoding.UTF8);
+                    string html = File.ReadAllText(resPath, Encoding.UTF8);
                     _webView.CoreWebView2.NavigateToString(html);
                 } else {
                     var assembly = Assembly.GetExecutingAssembly();
@@ -262,7 +265,7 @@ namespace ProxTS.Workstation {
                     
                     using (Stream stream = assembly.GetManifestResourceStream(resourceName)) {
                         if (stream != null) {
-                            using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8)) {
+                            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
                                 string html = reader.ReadToEnd();
                                 _webView.CoreWebView2.NavigateToString(html);
                             }
