@@ -94,8 +94,7 @@ namespace ProxTS.Workstation {
             AppConfig c = new AppConfig();
             if (string.IsNullOrWhiteSpace(json)) return c;
 
-            Match m;
-            m = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            Match m = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
             if (m.Success) c.ServerUrl = Regex.Unescape(m.Groups[1].Value).Trim();
 
             m = Regex.Match(json, "\"customTitle\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");

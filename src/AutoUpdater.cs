@@ -72,8 +72,7 @@ namespace ProxTS.Workstation {
                     return;
                 }
 
-                bool hasNewer = IsNewerVersion(remoteVersion, CurrentVersion);
-                if (hasNewer) {
+                if (IsNewerVersion(remoteVersion, CurrentVersion)) {
                     string msg = "¡Nueva versión disponible de ProxTS Workstation!\n\n" +
                                  "Versión actual: v" + CurrentVersion + "\n" +
                                  "Nueva versión: v" + remoteVersion + "\n";
@@ -108,9 +107,7 @@ namespace ProxTS.Workstation {
 
         private static bool IsNewerVersion(string remote, string local) {
             try {
-                Version vR = NormalizeVersion(remote);
-                Version vL = NormalizeVersion(local);
-                return vR > vL;
+                return NormalizeVersion(remote) > NormalizeVersion(local);
             } catch {
                 return string.Compare(remote, local, StringComparison.OrdinalIgnoreCase) > 0;
             }

@@ -86,8 +86,7 @@ namespace ProxTS.Workstation {
             core.Settings.IsStatusBarEnabled = false;
             core.Settings.IsZoomControlEnabled = true;
 
-            string ua = core.Settings.UserAgent;
-            core.Settings.UserAgent = ua + " ProxTS-Workstation";
+            core.Settings.UserAgent += " ProxTS-Workstation";
 
             core.ServerCertificateErrorDetected += (s, e) => {
                 e.Action = CoreWebView2ServerCertificateErrorAction.Cancel;
@@ -177,8 +176,7 @@ namespace ProxTS.Workstation {
                         
                         var allowedSet = new HashSet<string>(_config.AllowedHosts, StringComparer.OrdinalIgnoreCase);
                         try {
-                            Uri parsedUri = new Uri(rawUrl);
-                            allowedSet.Add(parsedUri.Host);
+                            allowedSet.Add(new Uri(rawUrl).Host);
                         } catch {}
 
                         var hm = Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
