@@ -179,11 +179,11 @@ namespace ProxTS.Workstation {
                             allowedSet.Add(new Uri(rawUrl).Host);
                         } catch {}
 
-                        var hm = Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
-                        if (hm.Success) {
-                            var arrMatches = Regex.Matches(hm.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
-                            foreach (Match mm in arrMatches) {
-                                string host = Regex.Unescape(mm.Groups[1].Value).Trim();
+                        var hostsMatch = Regex.Match(json, "\"allowedHosts\"\\s*:\\s*\\[([^\\]]*)\\]");
+                        if (hostsMatch.Success) {
+                            var matches = Regex.Matches(hostsMatch.Groups[1].Value, "\"((?:[^\"\\\\]|\\\\.)*)\"");
+                            foreach (Match match in matches) {
+                                string host = Regex.Unescape(match.Groups[1].Value).Trim();
                                 if (!string.IsNullOrEmpty(host)) {
                                     allowedSet.Add(host);
                                 }
